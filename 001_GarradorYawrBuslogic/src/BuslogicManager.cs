@@ -9,6 +9,8 @@ using Garrador.Yawr.Rss;
 
 namespace Garrador.Yawr.Buslogic
 {
+    public delegate void UpdateProgressMethodDelegate(string message, int progress, AsyncOperation asyncOp);
+
     public static class Extensions
     {
         public static bool Exists(this List<FeedItem> list, FeedItem item)

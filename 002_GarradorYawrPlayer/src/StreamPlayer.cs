@@ -11,6 +11,20 @@ namespace Garrador.Yawr.Player
         public event PlayerStatusChangedEventHandler OnStatusTextChanged;
         public event MethodInvoker OnMediaChanged;
 
+        public StreamPlayer()
+        {
+            _player = new WindowsMediaPlayer();
+            _player.PlayStateChange += _player_PlayStateChange;
+            _timer = new Timer();
+            _timer.Tick += _timer_Tick;
+        }
+
+        public StreamPlayer(Form form)
+            : this()
+        {
+            _form = form;
+        }
+
         /// <summary>
         /// Get the current State of the PLayer
         /// </summary>

@@ -1,0 +1,14 @@
+CREATE TABLE FeedItem (
+    Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+    Title NVARCHAR(500) COLLATE NOCASE,
+    Link NVARCHAR(1000) COLLATE NOCASE,
+    Description NTEXT,
+    Guid NVARCHAR(1000),
+    PubDate DATETIME,
+    Read BIT,
+    Source NVARCHAR(500),
+    Category NVARCHAR(50),
+    Genre NVARCHAR(500) COLLATE NOCASE,
+    Pls NTEXT,
+    IsFavorite BIT
+)
