@@ -217,7 +217,7 @@ namespace Garrador.Yawr.ShoutCast
             {
                 if (SelectedFeedItem.Category == FeedItemCategory.Url.ToString())
                 {
-                    List<FeedItem> stationList = Manager.GetStationList(_currentGenreItem.Title, _currentGenreItem.Link);
+                    List<FeedItem> stationList = Manager.GetStationList(_currentGenreItem.Genre, _currentGenreItem.Link);
                     if (stationList != null && stationList.Count > 0)
                     {
                         feedList = stationList;
