@@ -80,6 +80,8 @@ namespace Garrador.Yawr.Tests
 
             manager.SelectedFeedItem = new FeedItem { Title = "Missing", Link = Site.Url + "missing.pls", Category = FeedItemCategory.Station.ToString() };
             Assert.False(manager.GetNextStep(out list));
+            manager.SelectedFeedItem = null;
+            Assert.Equal(FeedItemCategory.BaseFeed, manager.GetCurrentState());
             manager.ShoutCastBaseUrl = null;
             Assert.Empty(manager.GetBaseStep());
         }

@@ -54,7 +54,7 @@ namespace Garrador.Yawr.ShoutCast
             set
             {
                 _selectedFeedItem = value;
-                if (_selectedFeedItem.Category == FeedItemCategory.Station.ToString())
+                if (_selectedFeedItem != null && _selectedFeedItem.Category == FeedItemCategory.Station.ToString())
                     _currentGenreItem = _selectedFeedItem;
             }
         }
