@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Garrador.Yawr.Buslogic;
@@ -31,8 +32,14 @@ namespace Garrador.Yawr.Tests
         public void RssParser_reads_optional_elements_and_gives_null_for_a_broken_or_missing_feed()
         {
             string url = Site.Write("dated.xml", "<rss><channel><title>T</title><item><title>A</title><link>http://a/</link>"
-                                                 + "<guid>g1</guid><pubDate>Mon, 02 Jan 2006 15:04:05 GMT</pubDate></item></channel></rss>");
-            FeedItem item = new RssParser().Parse(url, FeedItemCategory.Genre).Single();
+                                                 + "<guid>g1</guid><pubDate>Mon, 02 Jan 2006 15:04:05 GMT</pubDate></item>"
+                                                 + "<item><title>B</title><link>http://b/</link><pubDate>Mon, 02 Jan 2006 10:04:05 EST</pubDate></item></channel></rss>");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            List<FeedItem> items = new RssParser().Parse(url, FeedItemCategory.Genre);
+            CultureInfo.CurrentCulture = culture;
+            FeedItem item = items[0];
+            Assert.Equal(new[] { "A", "B" }, items.Select(i => i.Title));
             Assert.Equal("g1", item.Guid);
             Assert.Equal("", item.Description);
             Assert.Equal(new DateTime(2006, 1, 2, 15, 4, 5, DateTimeKind.Utc), item.PubDate.Value.ToUniversalTime());
@@ -51,6 +58,14 @@ namespace Garrador.Yawr.Tests
             Assert.Equal(FeedItemCategory.Url.ToString(), items[0].Category);
 
             string pls = helper.GetPlsStringFromPlaylist(Site.Url + "rockfm.pls", Site.Tmp());
+            Assert.Equal(items.Select(i => i.Link), helper.GetFeedItemsFormPlaylist(pls).Select(i => i.Link));
+
+            string mixed = Site.Write("Mixed.pls", "[playlist]\nNumberOfEntries=2\nFile1=http://a/Streams/RockFM\nTitle1=Profile FM\n"
+                                                   + "Length1=-1\nFile2=http://a/Streams/Jazz\nTitle2=Jazz\nLength2=-1\nVersion=2\n");
+            items = helper.GetFeedItemsFormPlaylist(mixed, Site.Tmp());
+            Assert.Equal(new[] { "http://a/Streams/RockFM", "http://a/Streams/Jazz" }, items.Select(i => i.Link));
+            Assert.Equal(new[] { "Profile FM", "Jazz" }, items.Select(i => i.Title));
+            pls = helper.GetPlsStringFromPlaylist(mixed, Site.Tmp());
             Assert.Equal(items.Select(i => i.Link), helper.GetFeedItemsFormPlaylist(pls).Select(i => i.Link));
 
             helper.LoadPlaylist(new Uri(Path.Combine(Site.Dir, "rockfm.pls")));

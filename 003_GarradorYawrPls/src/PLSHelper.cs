@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 using Garrador.Yawr.Entities;
 
@@ -90,7 +91,6 @@ namespace Garrador.Yawr.Pls
             using (var sr = new System.IO.StreamReader(location.LocalPath))
             {
                 pls = sr.ReadToEnd();
-                pls = pls.ToLower();
             }
 
             CreateProperty("NumberOfEntries=", 1, 0, out count);
@@ -102,7 +102,6 @@ namespace Garrador.Yawr.Pls
         public void LoadPlaylist(string plsString)
         {
             pls = plsString;
-            pls = pls.ToLower();
              
 
             CreateProperty("NumberOfEntries=", 1, 0, out count);
@@ -114,7 +113,7 @@ namespace Garrador.Yawr.Pls
 
         private void CreatePlaylist()
         {
-            var entries = pls.Split(new string[] { "file" }, StringSplitOptions.None).Length - 1;
+            var entries = Regex.Split(pls, "^File", RegexOptions.IgnoreCase | RegexOptions.Multiline).Length - 1;
             if (count > entries)
                 count = entries;
 
@@ -127,7 +126,7 @@ namespace Garrador.Yawr.Pls
         {
             try
             {
-                var split = pls.Split(new string[] { name.ToLower() }, StringSplitOptions.None);
+                var split = Regex.Split(pls, "^" + name, RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
                 if (split.Length > 1)
                 {
@@ -157,7 +156,7 @@ namespace Garrador.Yawr.Pls
         {
             property = new string[count];
 
-            var split = pls.Split(new string[] { name.ToLower() }, StringSplitOptions.None);
+            var split = Regex.Split(pls, "^" + name, RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
             if (split.Length > 1)
             {
@@ -225,7 +224,6 @@ namespace Garrador.Yawr.Pls
                 using (var sr = new System.IO.StreamReader(tempFilePath))
                 {
                     plsString = sr.ReadToEnd();
-                    plsString = plsString.ToLower();
                 }
 
               

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
@@ -31,7 +32,7 @@ namespace Garrador.Yawr.Rss
                          select new FeedItem()
                          {
                              Title = item.Element("title").Value,
-                             PubDate = item.Element("pubDate") == null ? (DateTime?)null : Convert.ToDateTime(item.Element("pubDate").Value),
+                             PubDate = item.Element("pubDate") != null && DateTime.TryParse(item.Element("pubDate").Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime pubDate) ? pubDate : (DateTime?)null,
                              Link = item.Element("link").Value,
                              Description = item.Element("description") != null ? item.Element("description").Value : "",
                              Guid = item.Element("guid") != null ? item.Element("guid").Value : item.Element("link").Value,
