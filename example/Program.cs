@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data.SqlServerCe;
 using System.IO;
 using System.Threading;
 using Garrador.Yawr.Buslogic;
@@ -21,7 +22,10 @@ namespace Garrador.Yawr.Example
 
             using (FeedItemDb db = new FeedItemDb(connectionString))
                 if (!db.DatabaseExists())
+                {
+                    new SqlCeEngine(connectionString).CreateDatabase();
                     db.ExecuteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FeedItem.sql")));
+                }
 
             DatabaseBuslogicManager database = new DatabaseBuslogicManager(connectionString);
             database.UpdateGenreList(new OnlineBuslogicManager().GetGenreList(baseUrl.AbsoluteUri));

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlServerCe;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -70,6 +71,7 @@ namespace Garrador.Yawr.Tests
         public static string NewDatabase()
         {
             string connectionString = "Data Source=" + Path.Combine(Dir, Guid.NewGuid().ToString("N") + ".sdf");
+            new SqlCeEngine(connectionString).CreateDatabase();
             using (FeedItemDb db = new FeedItemDb(connectionString))
                 db.ExecuteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FeedItem.sql")));
             return connectionString;

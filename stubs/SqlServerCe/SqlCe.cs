@@ -1,6 +1,7 @@
 // Stand-in for the SQL Server Compact 3.5 engine (System.Data.SqlServerCe). LINQ to SQL opens a Data Source
 // ending in .sdf through the provider registered as System.Data.SqlServerCe.3.5 (App.config); this one hands
 // every command on to SQLite (Mono.Data.Sqlite), reading "SELECT TOP (n) ..." as "SELECT ... LIMIT n".
+// As the engine does, a connection opens only a database file that exists; SqlCeEngine.CreateDatabase makes one.
 using System.Collections;
 using System.Data.Common;
 using System.Text.RegularExpressions;
@@ -15,11 +16,24 @@ namespace System.Data.SqlServerCe
         public override DbConnection CreateConnection() { return new SqlCeConnection(); }
     }
 
+    public class SqlCeEngine
+    {
+        private readonly string _connectionString;
+
+        public SqlCeEngine(string connectionString) { _connectionString = connectionString; }
+
+        public void CreateDatabase()
+        {
+            using (SqliteConnection connection = new SqliteConnection(_connectionString))
+                connection.Open();
+        }
+    }
+
     public class SqlCeConnection : DbConnection
     {
         internal readonly SqliteConnection Inner = new SqliteConnection();
 
-        public override string ConnectionString { get { return Inner.ConnectionString; } set { Inner.ConnectionString = value; } }
+        public override string ConnectionString { get { return Inner.ConnectionString; } set { Inner.ConnectionString = value + ";FailIfMissing=True"; } }
         public override string Database { get { return Inner.Database; } }
         public override string DataSource { get { return Inner.DataSource; } }
         public override string ServerVersion { get { return Inner.ServerVersion; } }
