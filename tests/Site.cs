@@ -43,16 +43,24 @@ namespace Garrador.Yawr.Tests
                 {
                     HttpListenerContext context = listener.GetContext();
                     string file = Path.Combine(Dir, context.Request.Url.AbsolutePath.TrimStart('/'));
-                    if (File.Exists(file))
+                    try
                     {
-                        byte[] body = File.ReadAllBytes(file);
-                        context.Response.AddHeader("icy-name", "Yawr Test Radio");
-                        context.Response.AddHeader("icy-br", "128");
-                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        if (File.Exists(file))
+                        {
+                            byte[] body = File.ReadAllBytes(file);
+                            context.Response.AddHeader("icy-name", "Yawr Test Radio");
+                            context.Response.AddHeader("icy-br", "128");
+                            context.Response.ContentLength64 = body.Length;
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                        }
+                        else
+                            context.Response.StatusCode = 404;
+                        context.Response.Close();
                     }
-                    else
-                        context.Response.StatusCode = 404;
-                    context.Response.Close();
+                    catch (Exception)
+                    {
+                        // A client may hang up early (the player does once it has a stream's headers); serve the next one.
+                    }
                 }
             }) { IsBackground = true }.Start();
         }
