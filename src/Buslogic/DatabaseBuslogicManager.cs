@@ -67,7 +67,7 @@ namespace Garrador.Yawr.Buslogic
                                 orderby fi.Title
                                 select fi);
 
-                return new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+                return new List<FeedItem>(allFeedItems);
             }
         }
 
@@ -82,7 +82,7 @@ namespace Garrador.Yawr.Buslogic
                                                         orderby fi.Title
                                                         select fi);
 
-            return new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+            return new List<FeedItem>(allFeedItems);
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace Garrador.Yawr.Buslogic
             try
             {
                 // Get
-                DateTime offsetDate = DateTime.Now.AddHours(-Convert.ToDouble(offsetHours));
+                DateTime offsetDate = DateTime.Now.AddHours(-offsetHours);
 
                 using (FeedItemDb db = new FeedItemDb(_connectionString))
                 {
@@ -111,7 +111,7 @@ namespace Garrador.Yawr.Buslogic
                                                                 orderby fi.Title
                                                                 select fi);
 
-                    tmpList = new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+                    tmpList = new List<FeedItem>(allFeedItems);
                 }
             }
             finally
@@ -139,7 +139,7 @@ namespace Garrador.Yawr.Buslogic
                                 orderby fi.Title
                                 select fi);
 
-                return new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+                return new List<FeedItem>(allFeedItems);
             }
         }
 
@@ -157,7 +157,7 @@ namespace Garrador.Yawr.Buslogic
                                                         orderby fi.Title
                                                         select fi);
 
-            return new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+            return new List<FeedItem>(allFeedItems);
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace Garrador.Yawr.Buslogic
                                                             orderby fi.Title
                                                             select fi);
 
-                return new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+                return new List<FeedItem>(allFeedItems);
             }
         }
 
@@ -390,7 +390,7 @@ namespace Garrador.Yawr.Buslogic
                                 orderby fi.Title
                                 select fi);
 
-                return new List<FeedItem>(allFeedItems.Cast<FeedItem>());
+                return new List<FeedItem>(allFeedItems);
             }
         }
 
