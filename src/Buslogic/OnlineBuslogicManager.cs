@@ -1,10 +1,11 @@
 namespace Garrador.Yawr.Buslogic
 {
+    using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using Garrador.Yawr.Entities;
     using Garrador.Yawr.Rss;
     using Garrador.Yawr.Pls;
-    using Garrador.Yawr.Buslogic;
 
     public class OnlineBuslogicManager : IBuslogicManager
     {
@@ -12,19 +13,19 @@ namespace Garrador.Yawr.Buslogic
 
         public List<FeedItem> GetGenreList(string url)
         {
-            RssParser rssParser = new Rss.RssParser();
+            RssParser rssParser = new RssParser();
             return rssParser.Parse(url, FeedItemCategory.GENRE);
         }
 
         public List<FeedItem> GetStationList(string genre, string url)
         {
-            RssParser rssParser = new Rss.RssParser();
+            RssParser rssParser = new RssParser();
             return rssParser.Parse(url, FeedItemCategory.STATIONS);
         }
 
         public List<FeedItem> GetStationUrls(FeedItem station, string tmpFilePath)
         {
-            PLSHelper plsHelper = new Pls.PLSHelper();
+            PLSHelper plsHelper = new PLSHelper();
             return plsHelper.GetFeedItemsFormPlaylist(station.Link, tmpFilePath);
         }
 
@@ -49,7 +50,7 @@ namespace Garrador.Yawr.Buslogic
         {
         }
 
-        public void UpdateStationList(List<FeedItem> items, string genre, string tmpFilePath, System.ComponentModel.AsyncOperation asyncOp)
+        public void UpdateStationList(List<FeedItem> items, string genre, string tmpFilePath, AsyncOperation asyncOp)
         {
         }
 
@@ -67,7 +68,7 @@ namespace Garrador.Yawr.Buslogic
             return null;
         }
 
-        public void ToggleFavorite(System.Guid id)
+        public void ToggleFavorite(Guid id)
         {
         }
     }

@@ -88,7 +88,7 @@ namespace Garrador.Yawr.Pls
 
         public void LoadPlaylist(Uri location)
         {
-            using (var sr = new System.IO.StreamReader(location.LocalPath))
+            using (var sr = new StreamReader(location.LocalPath))
             {
                 pls = sr.ReadToEnd();
             }
@@ -221,7 +221,7 @@ namespace Garrador.Yawr.Pls
             if (DownloadFile(plsUrl, tempFilePath))
             {
            
-                using (var sr = new System.IO.StreamReader(tempFilePath))
+                using (var sr = new StreamReader(tempFilePath))
                 {
                     plsString = sr.ReadToEnd();
                 }
@@ -281,7 +281,7 @@ namespace Garrador.Yawr.Pls
             try
             {
                 // Open a connection to the remote server.
-                WebRequest request = System.Net.WebRequest.Create(remoteFilename);
+                WebRequest request = WebRequest.Create(remoteFilename);
                 if (request != null)
                 {
                     response = request.GetResponse();
