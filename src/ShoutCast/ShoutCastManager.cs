@@ -5,7 +5,6 @@ using Garrador.Yawr.Entities;
 using Garrador.Yawr.Player;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Garrador.Yawr.Pls;
@@ -43,7 +42,7 @@ namespace Garrador.Yawr.ShoutCast
 
         private readonly string _tmpPlsFilePath;
 
-        private Garrador.Yawr.Player.StreamPlayer _player;
+        private StreamPlayer _player;
 
         private FeedItem _currentGenreItem;
         private FeedItem _selectedFeedItem;
@@ -90,7 +89,7 @@ namespace Garrador.Yawr.ShoutCast
             onNextStepCompletedDelegate = NextStepCompleted;
             onPrevStepCompletedDelegate = PrevStepCompleted;
             onUpdateCompletedDelegate = UpdateCompletedHandler;
-            OnUpdateProgressDelegate = UpdateProgressHandler;
+            onUpdateProgressDelegate = UpdateProgressHandler;
         }
 
         public FeedItemCategory GetCurrentState()
@@ -392,7 +391,7 @@ namespace Garrador.Yawr.ShoutCast
         private SendOrPostCallback onNextStepCompletedDelegate;
         private SendOrPostCallback onPrevStepCompletedDelegate;
         private SendOrPostCallback onUpdateCompletedDelegate;
-        private SendOrPostCallback OnUpdateProgressDelegate;
+        private SendOrPostCallback onUpdateProgressDelegate;
 
         #endregion
 
@@ -409,7 +408,7 @@ namespace Garrador.Yawr.ShoutCast
         private void UpdateProgressMethod(string message, int progress, AsyncOperation asyncOp)
         {
             UpdateProgressEventArgs e = new UpdateProgressEventArgs(message, progress);
-            asyncOp.Post(OnUpdateProgressDelegate, e);
+            asyncOp.Post(onUpdateProgressDelegate, e);
         }
 
         protected void OnUpdateCompleted(UpdateCompletedEventArgs e)
